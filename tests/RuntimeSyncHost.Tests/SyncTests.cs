@@ -13,6 +13,7 @@ using Xunit;
 public class SyncTests : IDisposable
 {
     readonly string raiz = Path.Combine(Path.GetTempPath(), "rsh-" + Guid.NewGuid().ToString("N"));
+    const string Token = "segredo";   // the stand-in's token
     readonly List<int> ids = new List<int>();
     string App => Path.Combine(raiz, "app");
     string Log => Path.Combine(App, "RuntimeSyncHost.log");
@@ -69,7 +70,7 @@ public class SyncTests : IDisposable
         Antigo(Path.Combine(EnviarDir, "local.txt"), "nao enviar");
         try
         {
-            Ini(Servidor("segredo"), "segredo", enviar: false);
+            Ini(Servidor(), Token, enviar: false);
             Assert.True(Esperar(() => new[] { "grande.bin", "com espaco.txt", "muda.txt" }.All(Igual)), "downloads nao chegaram:\n" + LerLog());
             Thread.Sleep(2500); // mais dois ciclos
         }
@@ -91,7 +92,7 @@ public class SyncTests : IDisposable
         File.WriteAllText(Path.Combine(Inbox, "igual.txt"), "abcd");
         try
         {
-            Ini(Servidor("segredo"), "segredo", enviar: true);
+            Ini(Servidor(), Token, enviar: true);
             Assert.True(Esperar(() => LerLog().Contains("OK: envio.bin")), "envio nao terminou:\n" + LerLog());
             Thread.Sleep(2500); // mais dois ciclos
         }
@@ -107,7 +108,7 @@ public class SyncTests : IDisposable
         File.WriteAllText(Path.Combine(Compartilhado, "a.txt"), "conteudo");
         try
         {
-            Ini(Servidor("segredo"), "errado", enviar: false);
+            Ini(Servidor(), "errado", enviar: false);
             Assert.True(Esperar(() => LerLog().Split('\n').Count(l => l.Contains("aviso: nao listei /sync/list")) >= 2), "sem dois avisos:\n" + LerLog());
         }
         finally { Encerrar(); }
@@ -135,13 +136,13 @@ public class SyncTests : IDisposable
     }
 
     // Starts the stand-in on a free port and waits until it accepts connections.
-    int Servidor(string token)
+    int Servidor()
     {
         TcpListener livre = new TcpListener(IPAddress.Loopback, 0);
         livre.Start();
         int porta = ((IPEndPoint)livre.LocalEndpoint).Port;
         livre.Stop();
-        Iniciar(AppContext.BaseDirectory, "ServidorPC.dll", porta.ToString(), Compartilhado, Inbox, token);
+        Iniciar(AppContext.BaseDirectory, "ServidorPC.dll", porta.ToString(), Compartilhado, Inbox, Token);
         Assert.True(Esperar(() => { try { using (new TcpClient("127.0.0.1", porta)) return true; } catch (SocketException) { return false; } }), "ServidorPC nao abriu a porta");
         return porta;
     }
