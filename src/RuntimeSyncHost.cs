@@ -128,7 +128,7 @@ class RuntimeSyncHost
             // more.
             if (localTam == tam) continue;                 // ja esta igual
 
-            if (ExisteParcial(parcial, tam)) continue;     // .parcial ja tem o tamanho esperado
+            bool parcialPronto = ExisteParcial(parcial, tam);   // .parcial ja tem o tamanho esperado: so falta mover
 
             if (localTam >= 0 && localTam != tam)
             {
@@ -139,7 +139,7 @@ class RuntimeSyncHost
             else
                 L("RECEBENDO (PC->VM): " + nome);
 
-            if (BaixarArquivo(nome, parcial, tam))
+            if (parcialPronto || BaixarArquivo(nome, parcial, tam))
             {
                 try
                 {
@@ -180,7 +180,7 @@ class RuntimeSyncHost
         try
         {
             if (!File.Exists(parcial)) return false;
-            return new FileInfo(parcial).Length >= tam;
+            return new FileInfo(parcial).Length == tam;
         }
         catch { return false; }
     }

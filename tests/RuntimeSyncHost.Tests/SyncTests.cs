@@ -67,11 +67,16 @@ public class SyncTests : IDisposable
         File.WriteAllText(Path.Combine(Compartilhado, "muda.txt"), "conteudo novo");
         File.WriteAllText(Path.Combine(Receber, "mesmo.txt"), "BBBB");
         File.WriteAllText(Path.Combine(Receber, "muda.txt"), "velho");
+        // .parcial files left by an earlier cycle: one at the listed size (final move failed), one longer
+        File.WriteAllText(Path.Combine(Compartilhado, "sobra.txt"), "completo");
+        File.WriteAllText(Path.Combine(Receber, "sobra.txt.parcial"), "completo");
+        File.WriteAllText(Path.Combine(Compartilhado, "longa.txt"), "curto");
+        File.WriteAllText(Path.Combine(Receber, "longa.txt.parcial"), "corpo mais longo");
         Antigo(Path.Combine(EnviarDir, "local.txt"), "nao enviar");
         try
         {
             Ini(Servidor(), Token, enviar: false);
-            Assert.True(Esperar(() => new[] { "grande.bin", "com espaco.txt", "muda.txt" }.All(Igual)), "downloads nao chegaram:\n" + LerLog());
+            Assert.True(Esperar(() => new[] { "grande.bin", "com espaco.txt", "muda.txt", "sobra.txt", "longa.txt" }.All(Igual)), "downloads nao chegaram:\n" + LerLog());
             Thread.Sleep(2500); // mais dois ciclos
         }
         finally { Encerrar(); }
