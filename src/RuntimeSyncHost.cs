@@ -318,9 +318,9 @@ class RuntimeSyncHost
     static string Mb(long b)
     {
         // Example: 1,572,864 bytes shows "1.5 MB", and 10,240 bytes shows "10 KB".
-        if (b >= 1024L * 1024 * 1024) return ((double)b / (1024.0 * 1024 * 1024)).ToString("0.00") + " GB";
-        if (b >= 1024L * 1024)        return ((double)b / (1024.0 * 1024)).ToString("0.0") + " MB";
-        return ((double)b / 1024.0).ToString("0") + " KB";
+        if (b >= 1024L * 1024 * 1024) return (b / (1024.0 * 1024 * 1024)).ToString("0.00") + " GB";
+        if (b >= 1024L * 1024)        return (b / (1024.0 * 1024)).ToString("0.0") + " MB";
+        return (b / 1024.0).ToString("0") + " KB";
     }
 
     // ------------------ .ini ------------------
